@@ -185,7 +185,7 @@ namespace Nush
         }
 
         // 現在のフォルダを再読込する。keepMarks=true なら同名ファイルのマークを保つ。
-        public void Reload(bool keepMarks)
+        public void Reload(bool keepMarks = false)
         {
             // The focus name is taken before any reload. If that name is gone afterwards, the
             // cursor falls back to its old index, clamped to the new list.
