@@ -480,9 +480,11 @@ namespace Nush
             int y2 = 130 + 250 + 48;
             var exportBtn = MakeButton("テーマを書き出す", 4,   y2, 140, p);
             var importBtn = MakeButton("テーマを読み込む", 150, y2, 140, p);
-            Ui.Flow(8, exportBtn, importBtn);
+            var afxwBtn = MakeButton("AFXW から取り込む", 296, y2, 140, p);
+            Ui.Flow(8, exportBtn, importBtn, afxwBtn);
             exportBtn.Click += (s, e) => ExportTheme();
             importBtn.Click += (s, e) => ImportTheme();
+            afxwBtn.Click += (s, e) => ImportAfxw();
 
             colorNote = Note(p, "ダブルクリックまたは Space で色を変更。\n「*」は自分で変えた色。それ以外はテーマの標準色です。\nテーマは .nushtheme ファイルに書き出して、人に渡したり別の PC で読み込んだりできます（拡張子の色も含みます）。", 4, 468, 580 - 32);
             return p;
