@@ -1262,7 +1262,7 @@ namespace Nush
         }
 
         /// <summary>末尾の番号を1つ進めた、まだ無い名前（番号が無ければ 1 から付ける）</summary>
-        static string NextName(string path, bool isDir)
+        internal static string NextName(string path, bool isDir)
         {
             string dir = Path.GetDirectoryName(path);
             string name = Path.GetFileName(path);
