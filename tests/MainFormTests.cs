@@ -131,7 +131,8 @@ namespace Nush
                 Assert.True(TestUi.Until(() => q.Items.Any(x => x.Name == "sub.zip")));
                 q.SetCursor(q.Items.FindIndex(x => x.Name == "sub.zip"));
                 f.ForwardKey(Keys.U);   // 反対側（左）の sub フォルダへ展開
-                Assert.True(TestUi.Until(() => File.Exists(Path.Combine(l, "sub", "sub", "in.txt"))));
+                Assert.True(TestUi.Until(() => TestUi.Log(f).Any(x => x.StartsWith("展開完了"))));
+                Assert.True(File.Exists(Path.Combine(l, "sub", "sub", "in.txt")));
                 f.ForwardKey(Keys.Return);   // ZIP の中へ
                 Assert.True(q.InArchive);
                 q.SetCursor(q.Items.FindIndex(x => x.Name == "sub"));
