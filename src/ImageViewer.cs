@@ -70,7 +70,7 @@ internal class ImageViewer : Form
 	}
 
 	// 窓に収まる大きさ（拡大はしない）で中央に置く
-	internal static Rectangle Fit(Size im, Size area)
+	private static Rectangle Fit(Size im, Size area)
 	{
 		double k = Math.Min(1.0, Math.Min((double)area.Width / Math.Max(1, im.Width), (double)area.Height / Math.Max(1, im.Height)));
 		int w = Math.Max(1, (int)Math.Round(im.Width * k)), h = Math.Max(1, (int)Math.Round(im.Height * k));

@@ -66,6 +66,18 @@ namespace Nush
         }
 
         [Fact]
+        public void AnErrorIsWrittenAndReportedOnTheNextStart()
+        {
+            string l = TestUi.NewDir();
+            using (TestUi.Open(l, l)) { }
+            typeof(Settings).Assembly.GetType("Nush.Program").GetMethod("WriteError", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { new InvalidOperationException("boom") });
+            Assert.Contains("boom", File.ReadAllText(Path.Combine(Settings.ConfigDir, "Nush-error.txt")));
+            using (var f = new MainForm())
+                Assert.Contains(TestUi.Log(f), x => x.StartsWith("前回のエラーの記録があります"));
+        }
+
+        [Fact]
         public void ViewerKeysLastAfterQuit()
         {
             string l = TestUi.NewDir(), r = TestUi.NewDir();

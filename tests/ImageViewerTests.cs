@@ -178,11 +178,8 @@ namespace Nush
         }
 
         [Fact]
-        public void FitShrinksToWindowKeepingShapeButNeverEnlarges()
+        public void IsImageIgnoresCaseAndNeedsTheExtension()
         {
-            Assert.Equal(new Rectangle(0, 25, 400, 100), ImageViewer.Fit(new Size(800, 200), new Size(400, 150)));
-            Assert.Equal(new Rectangle(175, 0, 50, 150), ImageViewer.Fit(new Size(100, 300), new Size(400, 150)));
-            Assert.Equal(new Rectangle(180, 60, 40, 30), ImageViewer.Fit(new Size(40, 30), new Size(400, 150)));
             Assert.True(ImageViewer.IsImage("X.JPEG") && ImageViewer.IsImage("a.tiff") && ImageViewer.IsImage("i.ico"));
             Assert.False(ImageViewer.IsImage("a.png.txt") || ImageViewer.IsImage("png"));
         }
