@@ -111,7 +111,8 @@ namespace Nush
                     case Conflict.Rename:
                     case Conflict.RenameAll:
                         // The user's name when asked; under "all", the next free numbered name.
-                        // A name that exists too is asked about again.
+                        // A name that exists too, an empty one or one a file name can't hold is asked about again.
+                        if (name != null && (name.Length == 0 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)) { rule = null; break; }
                         dst = name != null ? Path.Combine(Path.GetDirectoryName(dst), name) : MainForm.NextName(dst, isDir);
                         break;
                     default:
@@ -174,7 +175,7 @@ namespace Nush
         }
 
         void Lbl(string t, int y, Color c)
-        { Controls.Add(new Label { Text = t, AutoSize = true, Location = new Point(16, y), ForeColor = c, BackColor = Theme.Bg }); }
+        { Controls.Add(new Label { Text = t, AutoSize = true, UseMnemonic = false, Location = new Point(16, y), ForeColor = c, BackColor = Theme.Bg }); }
 
         Button Btn(string t, Conflict one, Conflict every)
         {

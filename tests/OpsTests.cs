@@ -133,6 +133,17 @@ namespace Nush
         }
 
         [Fact]
+        public void RenameTo_AnEmptyNameOrAPath_AsksAgain_AndAGoodNameLandsInTheDestination()
+        {
+            string a = Put("p/s/a.txt", "new"); Put("p/d/a.txt", "old");
+            Run(Of(a), Path.Combine(root, "p/d"), false,
+                Pick("名前を変える", name: ""), Pick("名前を変える", all: true, name: "../x.txt"), Pick("名前を変える", name: "y.txt"));
+            Assert.Equal(3, asks);
+            Assert.Equal(new[] { "d", "s" }, Directory.GetFileSystemEntries(Path.Combine(root, "p")).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal("new,old", Text("p/d/y.txt") + "," + Text("p/d/a.txt"));
+        }
+
+        [Fact]
         public void AnswersForAll_ApplyToTheRestWithoutAsking()
         {
             foreach (string b in new[] { "上書き", "スキップ", "新しければ", "名前を変える" })
