@@ -89,7 +89,7 @@ namespace Nush
         static Label AddLabel(Form f, string text, int y, Color? c = null)
         {
             int w = f.ClientSize.Width - 32;
-            var l = new Label { Text = text, Location = new Point(16, y), Size = new Size(w, Ui.WrapH(text, f.Font, w) + 2),
+            var l = new Label { Text = text, UseMnemonic = false, Location = new Point(16, y), Size = new Size(w, Ui.WrapH(text, f.Font, w) + 2),
                 ForeColor = c ?? Theme.Text, BackColor = Theme.Bg };
             f.Controls.Add(l);
             return l;
