@@ -341,8 +341,11 @@ internal static class Archive {
         // Code page 932 may be unavailable, in which case the system ANSI code page is used.
         // Entries flagged as UTF-8, as Compress writes them, are still read as UTF-8.
         try { enc = Encoding.GetEncoding(932); } catch { enc = Encoding.Default; }
-        // The archive owns the file stream (leaveOpen is false) and closes it on dispose.
-        return new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read, false, enc);
+        // The archive owns the file stream (leaveOpen is false) and closes it on dispose; a file
+        // it cannot read as a ZIP is closed here.
+        var fs = File.OpenRead(path);
+        try { return new ZipArchive(fs, ZipArchiveMode.Read, false, enc); }
+        catch { fs.Dispose(); throw; }
     }
 }
 }

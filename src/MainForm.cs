@@ -1666,6 +1666,7 @@ namespace Nush
             if (string.IsNullOrEmpty(search)) return;
             string needle = Fold(search);
             int n = act.Items.Count;
+            if (n == 0) return;
             for (int s = dir == 0 ? 0 : 1; s <= n; s++)
             {
                 // dir 0 starts at s = 0 and tests the current item first, so typing more letters

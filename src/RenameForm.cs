@@ -199,7 +199,7 @@ namespace Nush
                 bool dup = seen.ContainsKey(n);
                 // A name held by one of the selected items is not treated as existing, since that
                 // item is itself being renamed.
-                bool exists = !taken.Contains(n) && (File.Exists(Path.Combine(dir, n)) || Directory.Exists(Path.Combine(dir, n)));
+                bool exists = !junk && !taken.Contains(n) && (File.Exists(Path.Combine(dir, n)) || Directory.Exists(Path.Combine(dir, n)));
                 if (junk || dup || exists) bad++;
                 seen[n] = i;
                 // The comparison is ordinal, so a change in case alone counts as a change.
@@ -230,6 +230,7 @@ namespace Nush
             // repeated name, not just the later ones.
             int dups = result.Count(x => string.Equals(x, now, StringComparison.OrdinalIgnoreCase));
             bool conflict = dups > 1 || now.Length == 0 || now.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
+                            || now.Trim() != now || now.EndsWith(".")
                             || (!items.Any(x => x.Name.Equals(now, StringComparison.OrdinalIgnoreCase))
                                 && (File.Exists(Path.Combine(dir, now)) || Directory.Exists(Path.Combine(dir, now))));
             TextFormatFlags f = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter;

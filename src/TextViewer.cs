@@ -323,8 +323,9 @@ internal class TextViewer : Form
 				else
 				{
 					sb.Append(c); map.Add(i);
-					// Wide characters advance two cells, so tab stops line up with what is drawn.
-					col += Wide(c) ? 2 : 1;
+					// Wide characters advance two cells, so tab stops line up with what is drawn. The
+					// low half of a surrogate pair adds none, as in Rewrap.
+					col += Wide(c) ? 2 : char.IsLowSurrogate(c) ? 0 : 1;
 				}
 			}
 			map.Add(s.Length);
@@ -871,7 +872,7 @@ internal class TextViewer : Form
 					message = "全文をコピーしました";
 				}
 			}
-			catch { }
+			catch (Exception ex) { message = "クリップボードに送れません: " + ex.Message; }
 			bar.Invalidate();
 			return true;
 		}

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -75,8 +78,27 @@ namespace Nush
                 Assert.True(File.Exists(Path.Combine(l, "c.txt")));
                 Assert.Equal("c.txt", p.Current.Name);
                 foreach (var e in p.Items.Where(x => x.Name.StartsWith("b"))) e.Marked = true;
-                TestUi.OnDialog<RenameForm>(d => { TestUi.Field<TextBox>(d, "pre").Text = "x_"; ((Button)d.AcceptButton).PerformClick(); });
+                int red = 0;
+                TestUi.OnDialog<RenameForm>(d =>
+                {
+                    // 末尾が「.」になる名前は改名できず、その行は赤く描かれる
+                    TestUi.Field<CheckBox>(d, "keepExt").Checked = false;
+                    TestUi.Field<TextBox>(d, "post").Text = ".";
+                    var lb = TestUi.Field<ListBox>(d, "preview");
+                    using (var bmp = new Bitmap(lb.Width, 20))
+                    using (var g = Graphics.FromImage(bmp))
+                    {
+                        typeof(RenameForm).GetMethod("DrawPreview", BindingFlags.NonPublic | BindingFlags.Instance)
+                            .Invoke(d, new object[] { lb, new DrawItemEventArgs(g, d.Font, new Rectangle(0, 0, lb.Width, 20), 0, DrawItemState.None) });
+                        for (int x = 0; x < bmp.Width; x++)
+                            for (int y = 0; y < 20; y++) { Color c = bmp.GetPixel(x, y); if (c.R - c.G > 80) red++; }
+                    }
+                    TestUi.Field<TextBox>(d, "post").Text = "";
+                    TestUi.Field<CheckBox>(d, "keepExt").Checked = true;
+                    TestUi.Field<TextBox>(d, "pre").Text = "x_"; ((Button)d.AcceptButton).PerformClick();
+                });
                 f.ForwardKey(Keys.R | Keys.Shift);
+                Assert.True(red > 0);
                 Assert.True(File.Exists(Path.Combine(l, "x_b2.txt")) && File.Exists(Path.Combine(l, "x_b10.txt")));
                 Assert.DoesNotContain(p.Items, x => x.Marked);
             }
@@ -156,6 +178,10 @@ namespace Nush
                 Assert.Equal("b10.txt", TestUi.Act(f).Current.Name);
                 f.ForwardKey(Keys.Return);
                 Assert.Null(TestUi.Field<string>(f, "search"));
+                TestUi.Act(f).Items.Clear();   // 何も見えないドライブのルート
+                f.ForwardKey(Keys.F);
+                TestUi.Field<TextBox>(f, "searchBox").Text = "B";
+                Assert.Equal("B", TestUi.Field<string>(f, "search"));
             }
         }
 
@@ -163,8 +189,14 @@ namespace Nush
         public void VShowsTextIEditsCtrlSSavesWithBak()
         {
             string r, l = Tree(out r);
+            File.WriteAllText(Path.Combine(l, "t.txt"), "\U0001F600a\tX");
             using (var f = TestUi.Open(l, r))
             {
+                string shown = null;
+                TestUi.Act(f).SetCursor(5);   // t.txt
+                TestUi.OnDialog<TextViewer>(v => { shown = TestUi.Field<List<string>>(v, "lines")[0]; v.ForwardKey(Keys.Escape); });
+                f.ForwardKey(Keys.V);
+                Assert.Equal("\U0001F600a X", shown);   // 絵文字は 2 桁、タブは 4 桁目まで
                 TestUi.Act(f).SetCursor(2);   // a.txt
                 TestUi.OnDialog<TextViewer>(v =>
                 {
