@@ -190,10 +190,7 @@ namespace Nush
             for (int i = 0; i < items.Count; i++)
             {
                 string n = result[i];
-                // These names are rejected: empty, containing invalid characters, with leading or
-                // trailing whitespace, or ending in a dot.
-                bool junk = n.Length == 0 || n.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
-                            || n.Trim() != n || n.EndsWith(".");
+                bool junk = Junk(n);
                 // Only later copies of a name count as bad here. The first occurrence is recorded
                 // in seen without being flagged.
                 bool dup = seen.ContainsKey(n);
@@ -219,6 +216,13 @@ namespace Nush
             preview.EndUpdate();
         }
 
+        /// <summary>
+        /// These names are rejected, and drawn in red: empty, containing invalid characters, with
+        /// leading or trailing whitespace, or ending in a dot.
+        /// </summary>
+        static bool Junk(string n)
+        { return n.Length == 0 || n.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || n.Trim() != n || n.EndsWith("."); }
+
         void DrawPreview(object s, DrawItemEventArgs e)
         {
             // Guards against index -1, which can be passed when the list is empty.
@@ -229,8 +233,7 @@ namespace Nush
             // This count includes the row itself, so a value above 1 marks every copy of a
             // repeated name, not just the later ones.
             int dups = result.Count(x => string.Equals(x, now, StringComparison.OrdinalIgnoreCase));
-            bool conflict = dups > 1 || now.Length == 0 || now.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
-                            || now.Trim() != now || now.EndsWith(".")
+            bool conflict = dups > 1 || Junk(now)
                             || (!items.Any(x => x.Name.Equals(now, StringComparison.OrdinalIgnoreCase))
                                 && (File.Exists(Path.Combine(dir, now)) || Directory.Exists(Path.Combine(dir, now))));
             TextFormatFlags f = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter;
