@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
 using System.Globalization;
-using System.IO.Compression;
 using System.Reflection;
 
 namespace Nush

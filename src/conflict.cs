@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
-using System.IO.Compression;
-
 namespace Nush
 {
     /// <summary>競合ダイアログの選択。
