@@ -96,7 +96,7 @@ class FileInfoForm : NushDialog {
         c.ForeColor = Theme.Text; c.BackColor = Theme.Bg;
         int on = 0;
         // Files whose attributes cannot be read count as off.
-        foreach (var x2 in items) try { if ((File.GetAttributes(x2.FullPath) & a) != 0) on++; } catch { }
+        foreach (var item in items) try { if ((File.GetAttributes(item.FullPath) & a) != 0) on++; } catch { }
         if (on == 0) c.CheckState = CheckState.Unchecked;
         else if (on == items.Count) c.CheckState = CheckState.Checked;
         else { c.ThreeState = true; c.CheckState = CheckState.Indeterminate; }

@@ -926,9 +926,9 @@ namespace Nush
             List<Entry> t = act.Targets();
             if (t.Count == 0)
             {
-                Entry c0 = act.Current;
-                if (c0 == null) return;
-                t = new List<Entry> { c0 };
+                Entry cur = act.Current;
+                if (cur == null) return;
+                t = new List<Entry> { cur };
             }
             var items = new List<PopupItem> {
                 new PopupItem { Label = "フルパス", Value = "full" },
@@ -2069,13 +2069,13 @@ namespace Nush
         /// <summary>透明度を読む。OpacityOn が無い古い Ini では、100 未満なら有効とみなす</summary>
         void LoadOpacity(Ini ini)
         {
-            int o1 = ini.GetInt("Window", "Opacity", 100);
-            int on1 = ini.GetInt("Window", "OpacityOn", -1);
+            int level = ini.GetInt("Window", "Opacity", 100);
+            int on = ini.GetInt("Window", "OpacityOn", -1);
             // Without an OpacityOn key, any Opacity below 100 means on: Opacity=70 gives on at
             // 70%, and Opacity=100 gives off with 85% kept for T. With the key present,
             // OpacityOn=0 and Opacity=60 gives off at 60%.
-            if (on1 < 0) { opacityOn = o1 < 100; opacityLevel = o1 < 100 ? o1 : 85; }
-            else { opacityOn = on1 == 1; opacityLevel = o1 >= 100 ? 85 : o1; }
+            if (on < 0) { opacityOn = level < 100; opacityLevel = level < 100 ? level : 85; }
+            else { opacityOn = on == 1; opacityLevel = level >= 100 ? 85 : level; }
             // The level is kept within 20 to 99, so switching on always leaves the window visible
             // and actually translucent.
             opacityLevel = Math.Max(20, Math.Min(99, opacityLevel));
@@ -2622,13 +2622,13 @@ namespace Nush
         /// <summary>拡張子ごとの実行先（Ini の ExtExec）を探して実行する。戻り値: 当てはまるものがあったか</summary>
         bool RunExtExec(Entry e, string ext)
         {
-            string e2 = ext.TrimStart('.'); if (e2.Length == 0) return false;
+            string bareExt = ext.TrimStart('.'); if (bareExt.Length == 0) return false;
             foreach (var rule in st.ExtExec)
             {
                 // One rule may list several extensions, separated by spaces, commas or tabs.
                 // "*.txt", ".txt" and "txt" all match "txt". The first matching rule wins.
                 string[] exts = rule.Key.Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (!exts.Any(t => t.TrimStart('*', '.').Equals(e2, StringComparison.OrdinalIgnoreCase))) continue;
+                if (!exts.Any(t => t.TrimStart('*', '.').Equals(bareExt, StringComparison.OrdinalIgnoreCase))) continue;
                 string cmd = rule.Value.Trim();
                 if (cmd.Equals("&OPEN", StringComparison.OrdinalIgnoreCase))
                 {
@@ -2665,7 +2665,7 @@ namespace Nush
             // "C:\work\a.txt".
             string me = (nested ? Path.GetDirectoryName(cur.FullPath) : act.RealPath).TrimEnd('\\');
             string op = Other.RealPath.TrimEnd('\\');
-            string na = cur != null ? cur.Name : "";
+            string name = cur != null ? cur.Name : "";
             for (int i = 0; i < cmd.Length; i++)
             {
                 char ch = cmd[i];
@@ -2678,9 +2678,9 @@ namespace Nush
                 if (r[0] == 'M') { sb.Append(nested ? "\"" + cur.Name + "\"" : string.Join(" ", act.Targets().Select(t => "\"" + t.Name + "\""))); i += 1; continue; } // M: 対象の名前
                 if (r[0] == 'P') { sb.Append(me); i += 1; continue; }                            // 開いているフォルダ
                 if (r[0] == 'O') { sb.Append(op); i += 1; continue; }                            // もう一つのフォルダ
-                if (r[0] == 'F') { sb.Append(na); i += 1; continue; }                            // 名前＋拡張子
-                if (r[0] == 'W') { sb.Append(Path.GetFileNameWithoutExtension(na)); i += 1; continue; } // 名前（拡張子なし）
-                if (r[0] == 'E') { sb.Append(Path.GetExtension(na).TrimStart('.')); i += 1; continue; } // 拡張子（. なし）
+                if (r[0] == 'F') { sb.Append(name); i += 1; continue; }                          // 名前＋拡張子
+                if (r[0] == 'W') { sb.Append(Path.GetFileNameWithoutExtension(name)); i += 1; continue; } // 名前（拡張子なし）
+                if (r[0] == 'E') { sb.Append(Path.GetExtension(name).TrimStart('.')); i += 1; continue; } // 拡張子（. なし）
                 if (r[0] == '~') { sb.Append(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\')); i += 1; continue; } // Nush.exe のフォルダ
                 if (r[0] == '$') { sb.Append('$'); i += 1; continue; }                            // $$ は $ そのもの
                 sb.Append(ch);                                                                    // ふつうの $

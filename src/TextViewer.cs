@@ -768,10 +768,10 @@ internal class TextViewer : Form
 		Array.Copy(body, 0, all, bomBytes, body.Length);
 		try
 		{
-			string lass = path + ".bak";
+			string bak = path + ".bak";
 			// The backup is made once per viewer and never overwrites an existing .bak, so it
 			// keeps the file as it was before the first save.
-			if (!backedUp && !File.Exists(lass)) File.Copy(path, lass);   // 最初の 1 回だけ残す
+			if (!backedUp && !File.Exists(bak)) File.Copy(path, bak);   // 最初の 1 回だけ残す
 			backedUp = true;
 			string tmp = path + ".nush-tmp";                              // 同じ場所（同じドライブ）に書いてから置き換える
 			File.WriteAllBytes(tmp, all);
@@ -786,7 +786,7 @@ internal class TextViewer : Form
 			// raw and fullText now match the file on disk, so later saves and the round-trip rules
 			// use the new content.
 			raw = all; fullText = t; editDirty = false;
-			message = "保存しました（元のファイルは " + Path.GetFileName(lass) + "）";
+			message = "保存しました（元のファイルは " + Path.GetFileName(bak) + "）";
 			bar.Invalidate();
 			return true;
 		}
