@@ -535,13 +535,13 @@ namespace Nush
             // 最新のログを1行だけ出す
             LogEntry last = log.Count > 0 ? log[log.Count - 1] : null;
             if (last == null) return;
-            System.Drawing.Color c = LevelColor(last.Level);
+            Color c = LevelColor(last.Level);
             // The level dot is a third of the row height, but at least 6 pixels.
             int sz = Math.Max(6, rowh / 3);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             using (var b = new SolidBrush(c)) g.FillEllipse(b, 10, (rowh - sz) / 2, sz, sz);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
-            System.Drawing.Color tc = last.Level == LogLevel.Error ? Theme.Err : Theme.Text;
+            Color tc = last.Level == LogLevel.Error ? Theme.Err : Theme.Text;
             TextRenderer.DrawText(g, last.Text, font, new Rectangle(16 + sz, 0, status.Width - 140 - sz, rowh), tc, f);
             string hint = logOpen ? "F1 ログを閉じる" : "F1 ログ";
             TextRenderer.DrawText(g, hint, font, new Rectangle(status.Width - 130, 0, 120, rowh), Theme.Faint, f | TextFormatFlags.Right);
@@ -1691,9 +1691,8 @@ namespace Nush
         void ChangeFont(float delta)
         {
             fontSize = Math.Max(7f, Math.Min(24f, fontSize + delta));
-            Font f = MakeFont(st.Own.Get("Font", "Name", ""), fontSize);
-            font = f;
-            foreach (var p in AllPanes()) p.ListFont = f;
+            font = MakeFont(st.Own.Get("Font", "Name", ""), fontSize);
+            foreach (var p in AllPanes()) p.ListFont = font;
             DoLayout();
             foreach (var p in AllPanes()) p.Invalidate();
         }
@@ -2398,7 +2397,7 @@ namespace Nush
             hint = f;
             // Closing is queued so that the hint is not disposed while its own handler is still
             // running.
-            f.CloseRequested = new Action(() => BeginInvoke(new Action(CloseHint)));
+            f.CloseRequested = () => BeginInvoke(new Action(CloseHint));
             f.KeyTarget = KeyTargetOf(host); // キーは出した元の画面へ渡す
             f.Location = HintStartPos(f.Size);
             f.TopMost = host != this; // ビューアの上に出す
@@ -2433,7 +2432,7 @@ namespace Nush
 
         void HookViewer(Form v, HintForm.Mode mode, Action<Action> setZ)
         {
-            setZ(new Action(() => ToggleHintFor(v, mode)));
+            setZ(() => ToggleHintFor(v, mode));
             v.Shown += (o, e) => AttachHint(v, mode);
             // When a viewer closes, the hint switches back to main-window keys and content.
             v.FormClosing += (o, e) => AttachHint(this, HintForm.Mode.Main);
@@ -2453,10 +2452,10 @@ namespace Nush
             f.Location = HintStartPos(f.Size, "Memo");
             // Closing is queued with BeginInvoke so that the memo is not disposed inside its own
             // handler. memo is cleared only if it still refers to this form.
-            f.CloseRequested = new Action(() => BeginInvoke(new Action(() => { if (!f.IsDisposed) { f.Close(); f.Dispose(); } if (memo == f) memo = null; Activate(); })));
+            f.CloseRequested = () => BeginInvoke(new Action(() => { if (!f.IsDisposed) { f.Close(); f.Dispose(); } if (memo == f) memo = null; Activate(); }));
             f.FormClosed += (o, e) => { if (memo == f) memo = null; };
             f.Show(this);
-            Action keep = new Action(() => { if (f.Visible && f.WindowState == FormWindowState.Normal) { st.Own.Set("Memo", "X", f.Left.ToString()); st.Own.Set("Memo", "Y", f.Top.ToString()); st.Own.Set("Memo", "W", f.Width.ToString()); st.Own.Set("Memo", "H", f.Height.ToString()); } });
+            Action keep = () => { if (f.Visible && f.WindowState == FormWindowState.Normal) { st.Own.Set("Memo", "X", f.Left.ToString()); st.Own.Set("Memo", "Y", f.Top.ToString()); st.Own.Set("Memo", "W", f.Width.ToString()); st.Own.Set("Memo", "H", f.Height.ToString()); } };
             f.LocationChanged += (o, e) => keep();
             f.SizeChanged += (o, e) => keep();
             f.FocusBox();

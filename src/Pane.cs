@@ -88,7 +88,7 @@ namespace Nush
             // that does not parse or lies outside 0..6 becomes 0.
             if (v == null) v = "0"; v = v.Trim();
             SortDesc = v.Contains("d"); FoldersFirst = !v.Contains("m");
-            v = v.TrimEnd('d', 'm').TrimEnd('d', 'm');
+            v = v.TrimEnd('d', 'm');
             int k; SortKind = int.TryParse(v, out k) && k >= 0 && k <= 6 ? k : 0;
         }
         public bool FoldersFirst = true;   // 先にフォルダを並べる
@@ -283,13 +283,13 @@ namespace Nush
             }
             // Descending negates the whole comparison, tie-breaks included.
             Comparison<Entry> final = SortDesc
-                ? (Comparison<Entry>)((x, y) => -cmp(x, y)) : cmp;
+                ? (x, y) => -cmp(x, y) : cmp;
             var result = new List<Entry>();
             if (FoldersFirst)
             {
                 // 拡張子・サイズ順ではフォルダは名前で並べる
                 var dcmp = (SortKind == 1 || SortKind == 2)
-                    ? (Comparison<Entry>)(SortDesc ? (x, y) => -byName(x, y) : (Comparison<Entry>)byName)
+                    ? (SortDesc ? (x, y) => -byName(x, y) : byName)
                     : final;
                 dirs.Sort(dcmp);
                 files.Sort(final);
@@ -586,7 +586,7 @@ namespace Nush
                 else if (it.IsDir) using (var fb = new SolidBrush(Theme.FolderIcon)) g.FillRectangle(fb, pad + 1, iconY + 3, iconSz - 2, iconSz - 5);
                 else using (var pen = new Pen(Theme.Dim)) g.DrawRectangle(pen, pad + 3, iconY + 1, iconSz - 7, iconSz - 3);
 
-                Color? nameC = it.IsParent ? (Color?)null : Theme.NameColor(it.Name, it.IsDir);
+                Color? nameC = it.IsParent ? null : Theme.NameColor(it.Name, it.IsDir);
                 Color nameColor = nameC.HasValue ? nameC.Value
                     : it.IsDir ? Theme.TextDir : Theme.Text;
                 if (idx == CursorIndex && Active && !nameC.HasValue)
@@ -748,6 +748,6 @@ namespace Nush
         }
 
         protected override void OnResize(EventArgs e) { base.OnResize(e); EnsureVisible(); }
-        protected override void WndProc(ref System.Windows.Forms.Message m) { if (Edge.Transparent(this, ref m)) return; base.WndProc(ref m); }
+        protected override void WndProc(ref Message m) { if (Edge.Transparent(this, ref m)) return; base.WndProc(ref m); }
     }
 }

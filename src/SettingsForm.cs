@@ -248,7 +248,7 @@ namespace Nush
             var b = new Button { Text = text, Size = new Size(w, 28), Location = new Point(x, y),
                 FlatStyle = FlatStyle.Flat, BackColor = Theme.Bg, ForeColor = Theme.Text };
             b.FlatAppearance.BorderColor = Theme.Border;
-            (parent ?? (Control)this).Controls.Add(b);
+            (parent ?? this).Controls.Add(b);
             // Ui.Fit may change the width. Callers that right-align a button therefore set Left
             // from the returned Width.
             return Ui.Fit(b, w);
@@ -682,7 +682,7 @@ namespace Nush
             })
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 // Every item is written with its effective colour, presets included, so the file
                 // is complete whichever base the reader uses.
                 sb.Append("; Nush theme\r\n[Theme]\r\nBase=").Append(lightBox.Checked ? "Light" : "Dark").Append("\r\n\r\n[Colors]\r\n");
