@@ -11,9 +11,9 @@ namespace Nush
         public static readonly Color DefaultIconColor = Color.FromArgb(20, 160, 160);
 
         /// <summary>
-        /// Alpha is masked off. The first value is DefaultIconColor, 20/160/160 as hex 14 A0 A0.
+        /// Alpha is masked off. Besides DefaultIconColor, the old default blue 3B78C8 counts too.
         /// </summary>
-        public static bool IsStandardIcon(Color c) { long argb = c.ToArgb() & 0xFFFFFF; return argb == 0x14A0A0 || argb == 0x3B78C8; }
+        public static bool IsStandardIcon(Color c) { long argb = c.ToArgb() & 0xFFFFFF; return argb == (DefaultIconColor.ToArgb() & 0xFFFFFF) || argb == 0x3B78C8; }
         public static Bitmap IconBitmap(Color c, int size) { return IsStandardIcon(c) ? NushIcon.RenderBitmap(size) : MonoIcon.RenderBitmap(c, size); }
 
         static Stream Open(string name)

@@ -21,7 +21,7 @@ namespace Nush
         /// <summary>
         /// NumX = 552 - 76 = 476, so number boxes end exactly at R.
         /// </summary>
-        const int NumW = 76, NumX = R - 76; // 数値入力とボタンは右端に並べる
+        const int NumW = 76, NumX = R - NumW; // 数値入力とボタンは右端に並べる
 
         /// <summary>
         /// Only read here. All edits go to the fields and working copies below.
@@ -440,7 +440,7 @@ namespace Nush
             // 色の一覧
             colorList = new ListBox
             {
-                Location = new Point(4, 130), Size = new Size(580 - 32, 250),
+                Location = new Point(4, 130), Size = new Size(PW - 32, 250),
                 BorderStyle = BorderStyle.FixedSingle,
                 BackColor = Theme.PopupBg, ForeColor = Theme.Text,
                 DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = 22,
@@ -457,7 +457,7 @@ namespace Nush
             // The first row is selected so Space and the buttons work at once.
             if (colorList.Items.Count > 0) colorList.SelectedIndex = 0;
             Lbl(p, "個別の色", 4, 94, Theme.Dim);
-            p.Controls.Add(new Label { Location = new Point(4, 130 - 12), Size = new Size(580 - 32, 1), BackColor = Theme.Divider });
+            p.Controls.Add(new Label { Location = new Point(4, 130 - 12), Size = new Size(PW - 32, 1), BackColor = Theme.Divider });
 
             // ボタン列
             y = 130 + 250 + 12;
@@ -486,7 +486,7 @@ namespace Nush
             importBtn.Click += (s, e) => ImportTheme();
             afxwBtn.Click += (s, e) => ImportAfxw();
 
-            colorNote = Note(p, "ダブルクリックまたは Space で色を変更。\n「*」は自分で変えた色。それ以外はテーマの標準色です。\nテーマは .nushtheme ファイルに書き出して、人に渡したり別の PC で読み込んだりできます（拡張子の色も含みます）。", 4, 468, 580 - 32);
+            colorNote = Note(p, "ダブルクリックまたは Space で色を変更。\n「*」は自分で変えた色。それ以外はテーマの標準色です。\nテーマは .nushtheme ファイルに書き出して、人に渡したり別の PC で読み込んだりできます（拡張子の色も含みます）。", 4, 468, PW - 32);
             return p;
         }
 
@@ -498,7 +498,7 @@ namespace Nush
             extOnlyBox = Box(p, "色は拡張子の部分だけに付ける（オフなら名前全体）", v.ColorExtOnly, 8, 4);
             extList = new ListBox
             {
-                Location = new Point(4, 40), Size = new Size(580 - 32, 250),
+                Location = new Point(4, 40), Size = new Size(PW - 32, 250),
                 BorderStyle = BorderStyle.FixedSingle,
                 BackColor = Theme.PopupBg, ForeColor = Theme.Text,
                 DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = 22,
@@ -525,7 +525,7 @@ namespace Nush
             color.Click += (s, e) => ExtColor();
             del.Click += (s, e) => ExtDelete();
 
-            Note(p, "拡張子はスペース区切りで複数まとめて書けます（例: xlsx xls csv）。\nfolder と書くとフォルダ名の色になります。\nダブルクリックまたは Space で色を変更、Delete で削除。", 4, y + 42, 580 - 32);
+            Note(p, "拡張子はスペース区切りで複数まとめて書けます（例: xlsx xls csv）。\nfolder と書くとフォルダ名の色になります。\nダブルクリックまたは Space で色を変更、Delete で削除。", 4, y + 42, PW - 32);
             return p;
         }
 
@@ -790,7 +790,7 @@ namespace Nush
             if (logo != null)
                 p.Controls.Add(new PictureBox { Image = logo, Location = new Point(4, 12), Size = new Size(280, 54),
                     SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Bg });
-            Lbl(p, "バージョン 0.19.3", 300, 44, Theme.Dim);
+            Lbl(p, "バージョン " + Res.Version, 300, 44, Theme.Dim);
             var desc = Note(p, "キーボードで素早く操作する、2画面のファイラーです。左右のファイル窓のあいだのコピー・移動、登録フォルダ、フォルダ履歴、検索、内蔵ビュア、ZIP の圧縮・展開などを、少ないキー操作で使えます。", 4, 92, R - 4);
             desc.ForeColor = Theme.Text;
             // Content below the description moves down by however much the text exceeds 72 px. A
@@ -833,7 +833,7 @@ namespace Nush
             var p = new Panel();
             regList = new ListBox
             {
-                Location = new Point(4, 4), Size = new Size(580 - 32, 250),
+                Location = new Point(4, 4), Size = new Size(PW - 32, 250),
                 BorderStyle = BorderStyle.FixedSingle,
                 BackColor = Theme.PopupBg, ForeColor = Theme.Text,
                 DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = 22,
@@ -864,7 +864,7 @@ namespace Nush
             up.Click += (s, e) => RegMove(-1);
             dn.Click += (s, e) => RegMove(1);
 
-            Note(p, "Nush.def に保存します。\nダブルクリックで編集、Delete で削除、Ctrl+↑↓ で並べ替え。\nJ の一覧の中でも、Ins で今のフォルダを追加、Del で削除できます。", 4, y + 42, 580 - 32);
+            Note(p, "Nush.def に保存します。\nダブルクリックで編集、Delete で削除、Ctrl+↑↓ で並べ替え。\nJ の一覧の中でも、Ins で今のフォルダを追加、Del で削除できます。", 4, y + 42, PW - 32);
             int y2 = y + 118;
             Head(p, "J の一覧の見え方", ref y2);
             Lbl(p, "1列の行数（3〜40）", 8, y2 + 3);
@@ -1025,7 +1025,7 @@ namespace Nush
             var p = new Panel();
             execList = new ListBox
             {
-                Location = new Point(4, 4), Size = new Size(580 - 32, 180),
+                Location = new Point(4, 4), Size = new Size(PW - 32, 180),
                 BorderStyle = BorderStyle.FixedSingle,
                 BackColor = Theme.PopupBg, ForeColor = Theme.Text,
                 DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = 22,
@@ -1066,7 +1066,7 @@ namespace Nush
             dn.Click  += (s, e) => ExecMove(1);
             // mnemonic is off so "&OPEN" and the other "&" macros show literally instead of
             // underlining the next letter.
-            Note(p, "Enter で開くとき、登録した拡張子は指定のコマンドで開きます（上から順に照合）。\n&OPEN＝関連付けで開く　&EDIT＝エディタで開く　&ZIP＝ZIP の中に入る\nコマンド例： notepad \"$P\\$F\"\nマクロ： $P 現在のフォルダ　$O 反対側のフォルダ　$F ファイル名\n　$W 拡張子を除いた名前　$E 拡張子　$~ Nush のフォルダ\n　$MF マーク（無ければカーソル）のフルパス　$M マークのファイル名", 4, y + 36, 580 - 32, false);
+            Note(p, "Enter で開くとき、登録した拡張子は指定のコマンドで開きます（上から順に照合）。\n&OPEN＝関連付けで開く　&EDIT＝エディタで開く　&ZIP＝ZIP の中に入る\nコマンド例： notepad \"$P\\$F\"\nマクロ： $P 現在のフォルダ　$O 反対側のフォルダ　$F ファイル名\n　$W 拡張子を除いた名前　$E 拡張子　$~ Nush のフォルダ\n　$MF マーク（無ければカーソル）のフルパス　$M マークのファイル名", 4, y + 36, PW - 32, false);
             return p;
         }
 
