@@ -122,8 +122,8 @@ internal static class Archive {
                         else {
                             zip.CreateEntryFromFile(e.FullName, Rel(baseDir, e.FullName), CompressionLevel.Optimal);
                             n++;
-                            // Progress is reported every 50 files; top-level files added at 122 do
-                            // not report.
+                            // Progress is reported every 50 files; top-level files, added by the loop
+                            // below, do not report.
                             if (n % 50 == 0) progress(n + " ファイル");
                         }
                     }

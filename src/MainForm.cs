@@ -163,8 +163,8 @@ namespace Nush
             Controls.Add(logPanel);
 
             string localFallback = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            // The pair count is clamped to 1 to MaxGroups (4), and Cur at 176 is clamped to the
-            // pairs actually made.
+            // The pair count is clamped to 1 to MaxGroups (4), and Cur after the loop is clamped to
+            // the pairs actually made.
             int n = Math.Max(1, Math.Min(MaxGroups, st.Own.GetInt("Pane", "Groups", 1)));
             for (int i = 0; i < n; i++)
             {
@@ -1552,9 +1552,9 @@ namespace Nush
                         if (ro) File.SetAttributes(it.FullPath, cur & ~FileAttributes.ReadOnly);
                         if (it.IsDir) Directory.SetLastWriteTime(it.FullPath, f.NewTime.Value);
                         else File.SetLastWriteTime(it.FullPath, f.NewTime.Value);
-                        // This restores the attributes read at 1376, which already include the
-                        // changes made just above, so read-only comes back after the write time is
-                        // set.
+                        // This restores the attributes read into cur above, which already include
+                        // the attribute changes made before, so read-only comes back after the write
+                        // time is set.
                         if (ro) File.SetAttributes(it.FullPath, cur);
                     }
                     // 名前
@@ -2035,8 +2035,8 @@ namespace Nush
             {
                 string v;
                 Color ca, cb;
-                // The key lookup follows b's comparer, which is case-insensitive for the
-                // dictionary built at 1762. The values are compared as parsed colors.
+                // The key lookup follows b's comparer, which is case-insensitive for newExt as
+                // ShowSettings builds it. The values are compared as parsed colors.
                 if (!b.TryGetValue(kv.Key, out v) ||
                     !Theme.TryParse(kv.Value, out ca) || !Theme.TryParse(v, out cb) || ca != cb) return false;
             }
